@@ -1,0 +1,9 @@
+using System;
+
+namespace Ralvonia.HostComms
+{
+    interface IAuditTraceGenerator
+    {
+        Int64 NextNumber { get; }
+    }
+}

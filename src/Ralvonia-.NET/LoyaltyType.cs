@@ -1,0 +1,7 @@
+namespace Ralvonia.HostComms
+{
+    public enum LoyaltyType
+    {
+        Points, Amount
+    }
+}
