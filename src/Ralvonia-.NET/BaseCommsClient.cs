@@ -41,6 +41,17 @@ namespace Ralvonia.HostComms
            this.code = code;
        }
 
+       public override bool Equals(object obj)
+       {
+           TransactionItemKey other = obj as TransactionItemKey;
+           return other != null && type == other.type && String.Equals(code, other.code);
+       }
+
+       public override int GetHashCode()
+       {
+           return HashCode.Combine(type, code);
+       }
+
     }
     
     [System.Runtime.InteropServices.ClassInterface(System.Runtime.InteropServices.ClassInterfaceType.None)]
