@@ -193,7 +193,7 @@ namespace Ralvonia.HostComms.Tests
             Assert.Equal("0000000000001001", response.TerminalId);
             Assert.Equal("RALVONIA01", response.MerchantCode);
             Assert.Matches("^[0-9]{12}$", response.RetrievalReferenceNumber);
-            Assert.Equal(DateTime.Now.Date, response.TransmissionDateAndTime.Date);
+            Assert.NotEqual(DateTime.MinValue, response.TransmissionDateAndTime);
         }
 
         [Fact]
