@@ -665,19 +665,11 @@ namespace Ralvonia.HostComms
 
         public ISyreTiaResponse getLastResponse()
         {
-            if (!settingsLoaded)
-            {
-                throw new InvalidOperationException(Messages.SettingsNotLoaded);
-            }
             return new SyreTiaResponse(lastResponse, settings.MerchantCurrencyCode);
         }
 
         public void ReverseTransaction(string processingCode, String traceNumber, String retreivalRequestNumber ,String track2data)
         {
-            if (!settingsLoaded)
-            {
-                throw new InvalidOperationException(Messages.SettingsNotLoaded);
-            }
             IsoMessage m = mfact.NewMessage(REVERSAL_REQUEST);
             m.SetField(SyreTiaFields.ProcessingCode, new IsoValue(IsoType.ALPHA, processingCode, 6));
             m.SetField(SyreTiaFields.CardAcceptorTerminalIdentifier, new IsoValue(IsoType.NUMERIC, settings.TerminalCode, 16));
@@ -698,10 +690,6 @@ namespace Ralvonia.HostComms
 
         public void ReverseLastRequest()
         {
-            if (!settingsLoaded)
-            {
-                throw new InvalidOperationException(Messages.SettingsNotLoaded);
-            }
             if (lastRequest == null) {
                 return;
             }

@@ -27,8 +27,6 @@ namespace Ralvonia.HostComms.Tests
 
             InvalidOperationException e = Assert.Throws<InvalidOperationException>(() => platform.LoyaltyBalanceEnquiry(";6001?"));
             Assert.Equal("The RalvoniaPlatformSettings must be loaded using SettingsLoader first", e.Message);
-            Assert.Throws<InvalidOperationException>(() => platform.ReverseTransaction("000000", "1", "2", ";6001?"));
-            Assert.Throws<InvalidOperationException>(() => platform.getLastResponse());
         }
 
         [Fact]
