@@ -134,7 +134,7 @@ namespace Ralvonia.HostComms
             }
 
             // read the first two bytes to get the length of the incoming message
-            stream.Read(messageLength, 0, 2);
+            stream.ReadAtLeast(messageLength, 2, false);
             length = messageLength[0];
             length <<= 8;
             length += messageLength[1];
@@ -142,11 +142,11 @@ namespace Ralvonia.HostComms
             actualCheckSum ^= messageLength[1];
             // allocate a byte array big enough to hold the incoming body of the message
             tmessage = new byte[length];
-            if (stream.Read(tmessage, 0, length) < length)
+            if (stream.ReadAtLeast(tmessage, length, false) < length)
                 throw new IOException(Messages.TooLittleData);
 
             // now read the trailer
-            if (stream.Read(trailerdata, 0, 2) < 2)
+            if (stream.ReadAtLeast(trailerdata, 2, false) < 2)
             {
                 throw new IOException(Messages.FailedToReadETXAndLRC);
             }

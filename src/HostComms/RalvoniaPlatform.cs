@@ -710,7 +710,8 @@ namespace Ralvonia.HostComms
             {
                 m.SetField(SyreTiaFields.SystemsAuditTraceNumber, lastRequest.GetField(SyreTiaFields.SystemsAuditTraceNumber));
             }
-            if (lastResponse != null && lastResponse.HasField(SyreTiaFields.RetreivalReferenceNumber))
+            if (lastResponse != null && lastResponse.HasField(SyreTiaFields.RetreivalReferenceNumber)
+                && CheckEchoedFields(lastRequest, lastResponse, new int[] { SyreTiaFields.SystemsAuditTraceNumber }).Length == 0)
             {
                 m.SetField(SyreTiaFields.RetreivalReferenceNumber, lastResponse.GetField(SyreTiaFields.RetreivalReferenceNumber));
             }

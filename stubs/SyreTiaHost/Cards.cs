@@ -27,6 +27,7 @@ namespace Ralvonia.HostComms
             public int Points;
             public int Prepay;
             public bool Reversed;
+            public string Trace;
         }
 
         private class Line
@@ -68,9 +69,13 @@ namespace Ralvonia.HostComms
 
         private int Work(IsoMessage request, IsoMessage response, string reference)
         {
+            string pan = ((string)request.GetField(SyreTiaFields.Track2Data).Value).Trim(';', '?').Split('=')[0];
+            string trace = pan + "/" + request.GetField(SyreTiaFields.SystemsAuditTraceNumber).Value;
             if (request.Type == 0x2400 && request.HasField(SyreTiaFields.RetreivalReferenceNumber))
                 return Reverse(((string)request.GetField(SyreTiaFields.RetreivalReferenceNumber).Value).Trim());
-            string pan = ((string)request.GetField(SyreTiaFields.Track2Data).Value).Trim(';', '?').Split('=')[0];
+            string original = done.Keys.FirstOrDefault(r => done[r].Trace == trace);
+            if (request.Type == 0x2400 && original != null)     // a reversal without the reference finds its original by trace number
+                return Reverse(original);
             string code = (string)request.GetField(SyreTiaFields.ProcessingCode).Value;
             Card card;
             cards.TryGetValue(pan, out card);
@@ -98,7 +103,7 @@ namespace Ralvonia.HostComms
                 if (actionCode != 0)
                     return actionCode;
             }
-            done[reference] = new Done { Card = card, WasActive = card.Active, Points = points, Prepay = prepay };
+            done[reference] = new Done { Card = card, WasActive = card.Active, Points = points, Prepay = prepay, Trace = trace };
             card.Active = active;
             card.Points += points;
             card.Prepay += prepay;

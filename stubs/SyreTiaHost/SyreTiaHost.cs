@@ -53,6 +53,9 @@ namespace Ralvonia.HostComms
             listener.Start();
         }
 
+        /// <summary>The most bytes of the response's frame that go in one TLS record.</summary>
+        public int RecordSize { get; set; } = int.MaxValue;
+
         public int Port
         {
             get { return ((IPEndPoint)listener.LocalEndpoint).Port; }
@@ -93,7 +96,13 @@ namespace Ralvonia.HostComms
                     response.IncludeLRC = true;
                     MemoryStream frame = new MemoryStream();
                     response.Write(frame, 2, false);
-                    stream.Write(frame.ToArray());
+                    byte[] bytes = frame.ToArray();
+                    for (int i = 0, n; i < bytes.Length; i += n)
+                    {
+                        stream.Write(bytes, i, n = Math.Min(RecordSize, bytes.Length - i));
+                        if (i + n < bytes.Length)
+                            Thread.Sleep(10);     // the records apart, as a slow link sends them
+                    }
                     stream.ReadByte();
                     stream.WriteByte(EOT);
                 }

@@ -26,6 +26,15 @@ namespace Ralvonia.HostComms.Tests
             return basket;
         }
 
+        private static int FreePort()
+        {
+            TcpListener unused = new TcpListener(IPAddress.Loopback, 0);
+            unused.Start();
+            int port = ((IPEndPoint)unused.LocalEndpoint).Port;
+            unused.Stop();
+            return port;
+        }
+
         private static void AssertRefused(int actionCode, Action call)
         {
             Assert.Equal(actionCode, Assert.Throws<RalvoniaServerException>(call).ActionCode);
@@ -177,6 +186,21 @@ namespace Ralvonia.HostComms.Tests
             platform.ReverseLastRequest();
 
             Assert.Equal(0, platform.PrepayBalanceEnquiry(card));
+            platform.PrepayDeposit(card, 500);
+            platform.Initialise(Settings.Write(FreePort()));
+            Assert.Throws<RalvoniaServerException>(() => platform.PrepayDeposit(card, 300));
+            platform.Initialise(Settings.Write(host.Port));
+            platform.ReverseLastRequest();
+            Assert.Equal(500, platform.PrepayBalanceEnquiry(card));
+        }
+
+        [Fact]
+        public void ResponseSplitAcrossRecordsIsRead()
+        {
+            SyreTiaHost split = SyreTiaHost.Start(0);
+            split.RecordSize = 5;
+
+            Settings.Initialise(split.Port).ActivateCard(card);
         }
 
         [Fact]
@@ -199,12 +223,7 @@ namespace Ralvonia.HostComms.Tests
         [Fact]
         public void NoHostListeningIsANetworkError()
         {
-            TcpListener unused = new TcpListener(IPAddress.Loopback, 0);
-            unused.Start();
-            int port = ((IPEndPoint)unused.LocalEndpoint).Port;
-            unused.Stop();
-
-            RalvoniaServerException e = Assert.Throws<RalvoniaServerException>(() => Settings.Initialise(port).ActivateCard(card));
+            RalvoniaServerException e = Assert.Throws<RalvoniaServerException>(() => Settings.Initialise(FreePort()).ActivateCard(card));
             Assert.Equal(9999, e.ActionCode);
             Assert.Equal("Network error", e.Message);
         }

@@ -16,6 +16,13 @@ namespace Ralvonia.HostComms.Tests
 
         public static RalvoniaPlatform Initialise(int port, string sendDumpFile = null, string receiveDumpFile = null)
         {
+            RalvoniaPlatform platform = new RalvoniaPlatform();
+            platform.Initialise(Write(port, sendDumpFile, receiveDumpFile));
+            return platform;
+        }
+
+        public static string Write(int port, string sendDumpFile = null, string receiveDumpFile = null)
+        {
             RalvoniaPlatformSettings settings = new RalvoniaPlatformSettings();
             settings.ServerHost = "localhost";
             settings.ServerPort = port;
@@ -30,9 +37,7 @@ namespace Ralvonia.HostComms.Tests
             {
                 new XmlSerializer(typeof(RalvoniaPlatformSettings)).Serialize(stream, settings);
             }
-            RalvoniaPlatform platform = new RalvoniaPlatform();
-            platform.Initialise(file);
-            return platform;
+            return file;
         }
     }
 }
