@@ -163,18 +163,18 @@ namespace Ralvonia.HostComms
 
 		public SyreTiaResponse(IsoMessage response, int merchantCurrencyCode)
 		{
-			originalTransactionAmount	= SyreTiaResponse.getCurrencyValue ( response, 4, -1, merchantCurrencyCode);
-			actualTransactionAmount		= SyreTiaResponse.getCurrencyValue ( response, 6, -1, merchantCurrencyCode);
-			transmissionDateAndTime		= SyreTiaResponse.getDateTimeValue ( response, 7, DateTime.MinValue);
-			systemAuditTraceNumber		= getStringValue ( response, 11, SyreTiaResponse.NOTPRESENT );
-			localTransactionDateAndTime	= SyreTiaResponse.getDateTimeValue ( response, 12, DateTime.MinValue);
-			messageErrorIndicator		= getStringValue ( response, 18, SyreTiaResponse.NOTPRESENT );
-			retrievalReferenceNumber	= getStringValue ( response, 37, SyreTiaResponse.NOTPRESENT );
-			approvalCode				= getStringValue ( response, 38, SyreTiaResponse.NOTPRESENT );
-			actionCode					= getStringValue ( response, 39, SyreTiaResponse.NOTPRESENT );
-			terminalId					= getStringValue ( response, 41, SyreTiaResponse.NOTPRESENT );
-			merchantCode				= getStringValue ( response, 42, SyreTiaResponse.NOTPRESENT );
-			processingCode				= getStringValue ( response, 3, SyreTiaResponse.NOTPRESENT );
+			originalTransactionAmount	= getCurrencyValue ( response, SyreTiaFields.TransactionAmount, -1, merchantCurrencyCode);
+			actualTransactionAmount		= getCurrencyValue ( response, 6, -1, merchantCurrencyCode);
+			transmissionDateAndTime		= getDateTimeValue ( response, 7, DateTime.MinValue);
+			systemAuditTraceNumber		= getStringValue ( response, SyreTiaFields.SystemsAuditTraceNumber, NOTPRESENT );
+			localTransactionDateAndTime	= getDateTimeValue ( response, SyreTiaFields.LocalTransactionDateTime, DateTime.MinValue);
+			messageErrorIndicator		= getStringValue ( response, 18, NOTPRESENT );
+			retrievalReferenceNumber	= getStringValue ( response, SyreTiaFields.RetreivalReferenceNumber, NOTPRESENT );
+			approvalCode				= getStringValue ( response, 38, NOTPRESENT );
+			actionCode					= getStringValue ( response, SyreTiaFields.TerminalServerResponseCode, NOTPRESENT );
+			terminalId					= getStringValue ( response, SyreTiaFields.CardAcceptorTerminalIdentifier, NOTPRESENT );
+			merchantCode				= getStringValue ( response, SyreTiaFields.CardAcceptorIdentifier, NOTPRESENT );
+			processingCode				= getStringValue ( response, SyreTiaFields.ProcessingCode, NOTPRESENT );
 		}
 	}
 }
