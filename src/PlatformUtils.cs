@@ -61,25 +61,25 @@ namespace Ralvonia.HostComms
 
 		public static string encodeTransactionData(TransactionDataCollection data)
 		{
-            MemoryStream outVar = new MemoryStream();
+            MemoryStream outs = new MemoryStream();
 			
 			int size = data.Count;
 			if (size > 99) 
 				size = 99;
 			
 			IsoValue val = new IsoValue(IsoType.NUMERIC, size,2);
-			val.Write(outVar);
+			val.Write(outs);
 		
 			int index = 0;
 			foreach (TransactionItemBundle bundle in data) 
 			{
-				encodeTransactionItemBundle(bundle,outVar);
+				encodeTransactionItemBundle(bundle,outs);
                 index++;
 				if (index == 99)
 				   break;
 			}
 			
-			byte[] contents = outVar.ToArray();    
+			byte[] contents = outs.ToArray();    
             return Encoding.ASCII.GetString(contents);
 		}
 

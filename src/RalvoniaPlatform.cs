@@ -234,7 +234,7 @@ namespace Ralvonia.HostComms
             if (response.HasField(SyreTiaFields.RedeemedTransactionData))
             {
                 field = response.GetField(SyreTiaFields.RedeemedTransactionData);
-                byte[] data = System.Text.Encoding.ASCII.GetBytes((String)field.Value);
+                byte[] data = Encoding.ASCII.GetBytes((String)field.Value);
                 RedeemTransactionItemBundle[] bundles = PlatformUtils.decodeRedeemedTransactionData(data, 0);
                 result = new LoyaltyEarnResult(bundles, suppliedSpend, discountedSpend, auditTraceNumber, retrievalReferenceNumber);
             }
@@ -466,13 +466,11 @@ namespace Ralvonia.HostComms
             {
                 throw new InvalidOperationException(Messages.SettingsNotLoaded);
             }
-            ILoyaltyEarnResult result;
             IsoMessage msg = BuildLoyaltyEarnMessage(track2data, purchases);
             IsoMessage response = SendMessageAndWait(msg);
 
             PerformStandardResponseChecks(msg, response);
-            result = ExtractLoyaltyEarnResultFromResponse(response);
-            return result;
+            return ExtractLoyaltyEarnResultFromResponse(response);
         }
 
         /// <summary>
@@ -503,10 +501,8 @@ namespace Ralvonia.HostComms
             getStandardResponseFields(response, ref suppliedSpend, ref discountedSpend, ref auditTraceNumber, ref retrievalReferenceNumber);
   
             IsoValue result = response.GetField(SyreTiaFields.LoyaltyRedeemValue);
-            RedeemLoyaltyResult redeem;
-            Int32 points = PlatformUtils.getNumericValue(result);
-            redeem = new RedeemLoyaltyResult(suppliedSpend, discountedSpend, auditTraceNumber, retrievalReferenceNumber, points);
-            return redeem;
+            int points = PlatformUtils.getNumericValue(result);
+            return new RedeemLoyaltyResult(suppliedSpend, discountedSpend, auditTraceNumber, retrievalReferenceNumber, points);
         }
 
         /// <summary>

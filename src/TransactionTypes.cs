@@ -24,10 +24,10 @@ namespace Ralvonia.HostComms
    
     public enum ItemType
     {
-        ProductSku = (int) 'T',
-        PromotionCode = (int)'P',
-        CouponCode = (int)'C',
-        EGiftCode = (int)'G'        
+        ProductSku = 'T',
+        PromotionCode = 'P',
+        CouponCode = 'C',
+        EGiftCode = 'G'        
     }
     public class TransactionItemKey
     {
@@ -260,7 +260,6 @@ namespace Ralvonia.HostComms
 
         public LoyaltyEarnResult(RedeemTransactionItemBundle[] newBundles, int suppliedSpend, int discountedSpend, 
             String auditTraceNumber, String retrievalReferenceNumber)
-            : base()
         {
             if (newBundles != null)
             {
